@@ -1,0 +1,3 @@
+namespace Pointer.Core;
+
+public sealed record ToolStyle(PointerTool Tool, PointerColor Color, double Size, bool Trail);
