@@ -1,7 +1,5 @@
 namespace Pointer.Core;
 
-public enum HelloMode { Pair, Reconnect }
-
 public sealed record ClientHello(
     int Version,
     HelloMode Mode,

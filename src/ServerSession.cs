@@ -111,7 +111,7 @@ sealed class ServerSession(
         }
         if (message is ClientMessage.Ping)
         {
-          Send(PointerJson.Encode<ServerMessage>(new ServerMessage.Pong()));
+          Send(PointerJson.Encode(new ServerMessage.Pong()));
           return true;
         }
         server.RaiseMessage(Peer, message);
