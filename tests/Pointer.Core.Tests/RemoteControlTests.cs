@@ -34,8 +34,7 @@ public class RemoteControlTests
     public async Task FrameThatDoesNotOpenDropsTheConnectionAndSaysWhy()
     {
         using var host = new Host();
-        var (phone, _) = await host.Reconnect();
-        using var __ = phone;
+        using var phone = (await host.Reconnect()).Phone;
         var log = Host.Next<string>(out var onLog);
         host.Server.Log += onLog;
         var sealedFrame = phone.Channel!.Seal(PointerJson.Encode(new ClientMessage.ClearDrawings()));
