@@ -14,16 +14,19 @@ public class AdvertiseTests
         return output;
     }
 
-    static string? WaitFor(Func<string, bool> done)
+    /// <summary>Avahi's resolved line for the service, or null when it is not listed.</summary>
+    static string? Resolved(string name) =>
+        Browse().Split('\n').FirstOrDefault(line => line.StartsWith('=') && line.Contains($";{name};"));
+
+    static bool WaitFor(Func<bool> done)
     {
         var deadline = DateTime.UtcNow + Phone.Timeout;
-        while (DateTime.UtcNow < deadline)
+        while (!done())
         {
-            var output = Browse();
-            if (done(output)) return output;
+            if (DateTime.UtcNow > deadline) return false;
             Thread.Sleep(200);
         }
-        return null;
+        return true;
     }
 
     [Fact]
@@ -34,9 +37,8 @@ public class AdvertiseTests
 
         advertiser.Start(name, 48123, Advertising.Txt(Host.MacId));
 
-        var listed = WaitFor(output => output.Split('\n').Any(line => line.StartsWith("=") && line.Contains($";{name};")));
-        Assert.NotNull(listed);
-        var line = listed.Split('\n').First(l => l.StartsWith("=") && l.Contains($";{name};"));
+        string? line = null;
+        Assert.True(WaitFor(() => (line = Resolved(name)) is not null));
         Assert.Contains(";48123;", line);
         Assert.Contains($"\"id={Host.MacId}\"", line);
         Assert.Contains("\"v=1\"", line);
@@ -44,6 +46,6 @@ public class AdvertiseTests
 
         advertiser.Dispose();
 
-        Assert.NotNull(WaitFor(output => !output.Contains($";{name};")));
+        Assert.True(WaitFor(() => !Browse().Contains($";{name};")));
     }
 }
