@@ -34,7 +34,7 @@ public sealed class RemoteServer : IDisposable
     readonly List<ServerSession> sessions = [];
     readonly Channel<Action> notifications = Channel.CreateUnbounded<Action>(
         new UnboundedChannelOptions { SingleReader = true });
-    readonly CancellationTokenSource stopping = new();
+    CancellationTokenSource stopping = new();
 
     /// <param name="macId">Stable across launches; a device pairs with it, not with what it is called.</param>
     /// <param name="secretForDevice">The shared secret for a device that is already paired.</param>
@@ -70,6 +70,9 @@ public sealed class RemoteServer : IDisposable
     {
         if (listener is not null)
             return;
+
+        if (stopping.IsCancellationRequested)
+            stopping = new();
 
         // Dual-mode, so one IPv6 wildcard takes iPhones reaching this Mac
         // over IPv4 as well as those arriving on the Mac's IPv6 addresses.
@@ -134,9 +137,20 @@ public sealed class RemoteServer : IDisposable
                 break;
             }
 
-            Configure(client);
+            ServerSession session;
 
-            var session = new ServerSession(this, client, new ServerHandshake(MacID, MacName, secretForDevice));
+            try
+            {
+                Configure(client);
+
+                session = new ServerSession(this, client, new ServerHandshake(MacID, MacName, secretForDevice));
+            }
+            catch (Exception error) when (error is SocketException or InvalidOperationException)
+            {
+                // The connection was reset before it could be set up; only it is dropped.
+                client.Dispose();
+                continue;
+            }
 
             lock (sessions)
                 sessions.Add(session);
@@ -201,7 +215,14 @@ public sealed class RemoteServer : IDisposable
             }
             catch (Exception error)
             {
-                Log?.Invoke($"event handler failed: {error}");
+                try
+                {
+                    Log?.Invoke($"event handler failed: {error}");
+                }
+                catch
+                {
+                    // The Log handler failed as well; there is nowhere left to report it.
+                }
             }
         }
     }

@@ -21,4 +21,16 @@ public class ServeTests
         Assert.True(await v4.Closed());
         Assert.True(await v6.Closed());
     }
+
+    [Fact]
+    public async Task StartAfterStopTakesConnectionsAgain()
+    {
+        using var host = new Host();
+        host.Server.Stop();
+        host.Server.Start();
+
+        var (_, peer) = await host.Reconnect();
+
+        Assert.Equal("phone-1", peer.DeviceID);
+    }
 }
