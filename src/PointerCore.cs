@@ -1,8 +1,3 @@
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace Pointer.Core;
 
 public enum HelloMode

@@ -1,8 +1,4 @@
-using System.Collections.Concurrent;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Threading.Channels;
 
 namespace Pointer.Core;
@@ -49,7 +45,7 @@ sealed class ServerSession(
 
   public void Close()
   {
-    if (System.Threading.Interlocked.Exchange(ref closed, 1) == 1) return;
+    if (Interlocked.Exchange(ref closed, 1) == 1) return;
     closing.Cancel();
     _ = outbox.Writer.TryComplete();
     client.Dispose();
