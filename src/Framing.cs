@@ -17,7 +17,7 @@ public static class Framing
         var header = new byte[4];
         if (!await ReadExactlyOrEndAsync(stream, header, cancellation)) return null;
         var length = BinaryPrimitives.ReadUInt32BigEndian(header);
-        if (length > 1_048_576) throw new InvalidDataException("frame too large");
+        if (length > PointerProtocol.MaxFrameLength) throw new InvalidDataException("frame too large");
         var payload = new byte[(int)length];
         await stream.ReadExactlyAsync(payload, cancellation);
         return payload;

@@ -41,8 +41,8 @@ public sealed class ClientHandshake
     private bool IsPairing => resumeSecret is null;
 
     public HandshakeMessage Start() => new HandshakeMessage.Hello(IsPairing
-        ? new ClientHello(1, HelloMode.Pair, deviceId, deviceName, key.PublicKey, [])
-        : new ClientHello(1, HelloMode.Resume, deviceId, deviceName, key.PublicKey, nonce));
+        ? new ClientHello(PointerProtocol.Version, HelloMode.Pair, deviceId, deviceName, key.PublicKey, [])
+        : new ClientHello(PointerProtocol.Version, HelloMode.Resume, deviceId, deviceName, key.PublicKey, nonce));
 
     public List<ClientHandshakeEvent> Handle(HandshakeMessage message) => (message, resumeSecret) switch
     {
@@ -61,7 +61,7 @@ public sealed class ClientHandshake
 
         confirmed = true;
         return new HandshakeMessage.PairConfirm(
-            MouseCrypto.Proof("mouse-pair-phone", pairingSecret, pairingTranscript));
+            MouseCrypto.Proof(Labels.PhoneConfirm, pairingSecret, pairingTranscript));
     }
 
     private List<ClientHandshakeEvent> Resume(HandshakeMessage.ServerHello hello, byte[] secret)
@@ -70,11 +70,11 @@ public sealed class ClientHandshake
 
         var transcript = MouseCrypto.Transcript(
             deviceId, hello.MacID, key.PublicKey, hello.Key, nonce, hello.Nonce);
-        if (!MouseCrypto.Verify(hello.Proof, "mouse-server", secret, transcript))
+        if (!MouseCrypto.Verify(hello.Proof, Labels.Server, secret, transcript))
             throw new HandshakeException("bad proof");
 
         var (send, receive) = MouseCrypto.SessionKeys(key.SharedSecret(hello.Key), secret, transcript);
-        var proof = MouseCrypto.Proof("mouse-client", secret, transcript);
+        var proof = MouseCrypto.Proof(Labels.Client, secret, transcript);
         return [
             new ClientHandshakeEvent.Send(new HandshakeMessage.ClientFinish(proof)),
             new ClientHandshakeEvent.Established(new SecureChannel(send, receive), hello.MacID, hello.MacName),
@@ -112,7 +112,7 @@ public sealed class ClientHandshake
     private List<ClientHandshakeEvent> FinishPair(HandshakeMessage.PairAccepted accepted)
     {
         if (!IsPairing || !confirmed || pairingSecret is not { } secret ||
-            !MouseCrypto.Verify(accepted.Proof, "mouse-pair-mac", secret, pairingTranscript))
+            !MouseCrypto.Verify(accepted.Proof, Labels.MacConfirm, secret, pairingTranscript))
             throw new HandshakeException("bad proof");
         return [new ClientHandshakeEvent.Paired(macId, macName, secret)];
     }

@@ -53,7 +53,7 @@ public sealed class ServerHandshake
             case HandshakeMessage.Hello(var incoming):
                 if (hello != null) throw new HandshakeException("unexpected message");
                 hello = incoming;
-                if (incoming.Version != 1) return RejectWith(RejectReason.VersionMismatch);
+                if (incoming.Version != PointerProtocol.Version) return RejectWith(RejectReason.VersionMismatch);
                 MouseCrypto.CheckPublicKey(incoming.Key);
                 transcript = MouseCrypto.Transcript(
                     incoming.DeviceID, macId, incoming.Key, key.PublicKey, incoming.Nonce, nonce);
@@ -64,7 +64,7 @@ public sealed class ServerHandshake
                         byte[]? secret = secretForDevice(incoming.DeviceID);
                         if (secret is null) return RejectWith(RejectReason.UnknownDevice);
                         resumeSecret = secret;
-                        byte[] proof = MouseCrypto.Proof("mouse-server", secret, transcript);
+                        byte[] proof = MouseCrypto.Proof(Labels.Server, secret, transcript);
                         return
                         [
                             new ServerHandshakeEvent.Send(new HandshakeMessage.ServerHello(
@@ -82,7 +82,7 @@ public sealed class ServerHandshake
             case HandshakeMessage.ClientFinish(var clientProof):
                 if (hello?.Mode != HelloMode.Resume || resumeSecret is not { } resumeKey)
                     throw new HandshakeException("unexpected message");
-                if (!MouseCrypto.Verify(clientProof, "mouse-client", resumeKey, transcript))
+                if (!MouseCrypto.Verify(clientProof, Labels.Client, resumeKey, transcript))
                     throw new HandshakeException("bad proof");
                 (byte[] inbound, byte[] outbound) = MouseCrypto.SessionKeys(
                     key.SharedSecret(hello.Key), resumeKey, transcript);
@@ -110,7 +110,7 @@ public sealed class ServerHandshake
             case HandshakeMessage.PairConfirm(var phoneProof):
                 if (pairingSecret is not { } ps || phoneConfirmed)
                     throw new HandshakeException("unexpected message");
-                if (!MouseCrypto.Verify(phoneProof, "mouse-pair-phone", ps, transcript))
+                if (!MouseCrypto.Verify(phoneProof, Labels.PhoneConfirm, ps, transcript))
                     throw new HandshakeException("bad proof");
                 phoneConfirmed = true;
                 return FinishPairingIfReady();
@@ -133,7 +133,7 @@ public sealed class ServerHandshake
         if (!phoneConfirmed || !userApproved || pairingSecret is not { } secret || hello == null)
             return [];
         IsFinished = true;
-        byte[] macProof = MouseCrypto.Proof("mouse-pair-mac", secret, transcript);
+        byte[] macProof = MouseCrypto.Proof(Labels.MacConfirm, secret, transcript);
         return
         [
             new ServerHandshakeEvent.Send(new HandshakeMessage.PairAccepted(macProof)),
